@@ -46,16 +46,16 @@ namespace Renraro.ImporterSupplierItems
         /// binaries.
         /// </summary>
         public static Task<ImporterSupplierItemsResult> ImportFromExcelFileWithBinaries(
-            ISesInfo sesInfo, Stream excelFileStream, Stream zippedBinariesFileStream, ImportSupplierItemsSettings settings, Invoker invoker)
+            ISesInfo sesInfo, Stream excelFileStream, Stream zippedBinariesFileStream, ImportSupplierItemsSettings settings, Invoker invoker,
+            SupplierItemsStatistics statistics = null)
         {
             return importFromExcelFileWithBinaries(sesInfo, excelFileStream,
-                zippedBinariesFileStream, settings, invoker);
+                zippedBinariesFileStream, settings, invoker, statistics ?? new SupplierItemsStatistics());
         }
 
         private static Task<ImporterSupplierItemsResult> importFromExcelFileWithBinaries(ISesInfo sesInfo, Stream excelFileStream, Stream zippedBinariesFileStream, 
-            ImportSupplierItemsSettings settings, Invoker invoker)
+            ImportSupplierItemsSettings settings, Invoker invoker, SupplierItemsStatistics statistics)
         {
-            SupplierItemsStatistics statistics = new SupplierItemsStatistics();
             ExcelRowLookup excelRowLookup;
             DataTable dataTable = ExcelToDataTable.LoadDataTableFromStream(excelFileStream, out excelRowLookup);
             // Column and row counts are recorded as soon as the sheet has been converted, before
