@@ -157,12 +157,12 @@ namespace Tests
         public async Task Job9_NewSubmittedItemsAreAcceptedOntoStandardItems()
         {
             using var db = new Db();
-            var result = await Import(db, new[] { Header("Picture"), Row("ACME", "K-1", "Saw", "Säge", "saw.png"), Row("ACME", "K-2", "Claw hammer", "Klauenhammer", null) },
+            var result = await Import(db, new[] { Header("Picture"), Row("acme", "K-1", "Saw", "Säge", "saw.png"), Row("acme", "K-2", "Claw hammer", "Klauenhammer", null) },
                 zip: Zip("saw.png"), settings: Submitted);
 
             int standardItem = result.StandardItemIdsInserted.Single();
             Assert.Equal(new[] { $"{standardItem}", "6" }, db.Query("SELECT LinkItemId FROM Item WHERE SupplierId = 1 ORDER BY Id"));
-            Assert.Equal(new[] { "ACME", "K-1", "Säge", "Saw", "saw.png" }, db.Query($"SELECT Text FROM ItemValue WHERE ItemId = {standardItem} ORDER BY FeatureId, Language"));
+            Assert.Equal(new[] { "acme", "K-1", "Säge", "Saw", "saw.png" }, db.Query($"SELECT Text FROM ItemValue WHERE ItemId = {standardItem} ORDER BY FeatureId, Language"));
             Assert.Equal(new[] { "Klauenhammer" }, db.Query("SELECT Text FROM ItemValue WHERE ItemId = 6 AND Language = 'de'"));
             Assert.Equal(new[] { "saw.png|2" }, db.Query("SELECT Content, COUNT(*) FROM Binaries GROUP BY Content"));
             Assert.Equal(new[] { $"{(int)SupplierSpecStatus.Accepted}" }, db.Query("SELECT DISTINCT Status FROM ItemValue WHERE ItemId > 7"));

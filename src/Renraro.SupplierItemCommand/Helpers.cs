@@ -82,8 +82,8 @@ namespace Renraro.SupplierItemCommand
             ISupplierPortalGeneralSettings supplierPortal, ISupplierPortalExposedBaseFeature exposedBaseFeature, OrganizationsKeysContainer organizationsKeys)
         {
             var keys = new HashSet<SupplierCompoundKey>(organizationsKeys.Select(r => r.Key), new SupplierCompoundKeyEqualityComparer());
-            var standardItems = fetchKeys(tableDal, trans, supplierPortal, exposedBaseFeature,
-                    clause(supplierPortal.SupplierIdentifierFeatureId, keys.Select(k => k.Identifier)), clause(exposedBaseFeature.KeyFeatureId, keys.Select(k => k.Key)))
+            // Keys compare exactly, identifiers case-insensitively: only the key is compared in the query.
+            var standardItems = fetchKeys(tableDal, trans, supplierPortal, exposedBaseFeature, clause(exposedBaseFeature.KeyFeatureId, keys.Select(k => k.Key)))
                 .Where(r => r.SupplierId == null && keys.Contains(GetSupplierCompoundKey(r, supplierPortal, exposedBaseFeature))).ToList();
             return new MatchingStandardItems(standardItems,
                 fetchKeys(tableDal, trans, supplierPortal, exposedBaseFeature, clause("_LinkItemId", standardItems.Select(r => r.ItemID))).ToList());
