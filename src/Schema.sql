@@ -1,7 +1,5 @@
--- The product-information database in SQLite: only the tables and columns the importer reads or writes.
-
--- Features; a feature whose items exist (a base feature) holds them in Item with BaseFeatureId = its id.
--- DataType is the name of a Renraro.Model.DataType value.
+-- The product-information database: the tables and columns the importer reads or writes.
+-- The items of a base feature have its id as BaseFeatureId. DataType and Choice hold names of Renraro.Model enums.
 CREATE TABLE Feature (
     Id INTEGER PRIMARY KEY,
     Name TEXT NOT NULL UNIQUE COLLATE NOCASE,
@@ -12,8 +10,6 @@ CREATE TABLE Feature (
     AllowTriState INTEGER NOT NULL DEFAULT 0
 );
 
--- Which features a base feature exposes to suppliers, which are mandatory, which are item-dependent.
--- Choice is the name of a Renraro.Model.ConfigChoice value.
 CREATE TABLE ConfigChoice (
     BaseFeatureId INTEGER NOT NULL,
     FeatureId INTEGER NOT NULL,
@@ -44,7 +40,6 @@ CREATE TABLE Organization (
     SupplierIdentifierItemId INTEGER
 );
 
--- SupplierOptions holds the flags of Renraro.Model.SupplierPortal.SupplierOptions.
 CREATE TABLE OrganizationExposure (
     OrganizationId INTEGER NOT NULL,
     ExposedBaseFeatureId INTEGER NOT NULL,
@@ -73,8 +68,7 @@ CREATE TABLE UserLanguage (
     Language TEXT NOT NULL
 );
 
--- All items of all base features. A supplier item has a SupplierId (its organization) and may link to a
--- standard item (LinkItemId); a standard item has no SupplierId.
+-- A supplier item has a SupplierId (its organization) and may link to a standard item, which has none.
 CREATE TABLE Item (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     BaseFeatureId INTEGER NOT NULL,
@@ -89,7 +83,7 @@ CREATE TABLE Item (
     ModifiedBy INTEGER
 );
 
--- One row per value single; Language is NULL for the base value and for features that are not localized.
+-- A row per value single; Language is NULL for base values and features that are not localized.
 CREATE TABLE ItemValue (
     ItemId INTEGER NOT NULL,
     FeatureId INTEGER NOT NULL,

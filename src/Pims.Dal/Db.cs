@@ -112,12 +112,22 @@ namespace Pims.Dal
             return _transaction = _connection.BeginTransaction(level);
         }
 
+        // On the open connection and its transaction, or else on a connection opened for the command alone.
         public object ExecuteScalar(SqlBuilder sql)
         {
-            if (_connection.State != ConnectionState.Open)
+            bool wasOpen = _connection.State == ConnectionState.Open;
+            if (!wasOpen)
                 _connection.Open();
-            using (var command = sql.CreateCommand(_connection, _transaction?.Connection != null ? _transaction : null, _commandTimeout))
-                return command.ExecuteScalar();
+            try
+            {
+                using (var command = sql.CreateCommand(_connection, _transaction?.Connection != null ? _transaction : null, _commandTimeout))
+                    return command.ExecuteScalar();
+            }
+            finally
+            {
+                if (!wasOpen)
+                    _connection.Close();
+            }
         }
 
         public void CloseConnection() => _connection.Close();

@@ -20,8 +20,6 @@ namespace Renraro.ImporterCommon
     // The sheet row number of each DataTable row.
     public class ExcelRowLookup : List<int>
     {
-        // rowIndex: 1-based index of the DataTable row
-        public int GetSheetRow(int rowIndex) => this[rowIndex - 1];
     }
 
     public static class ExcelToDataTable
@@ -59,14 +57,13 @@ namespace Renraro.ImporterCommon
         private readonly Dictionary<string, byte[]> _files = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<(string, BinaryDataType), Guid> _newIds = new Dictionary<(string, BinaryDataType), Guid>();
 
-        public Repository Repository { get; private init; }
         public long ZipFileSize { get; private init; }
 
         public static ZipBinaryContainer CreateBinaryContainer(Repository repository, Stream zipStream)
         {
             var zip = new MemoryStream();
             zipStream.CopyTo(zip);
-            var container = new ZipBinaryContainer { Repository = repository, ZipFileSize = zip.Length };
+            var container = new ZipBinaryContainer { ZipFileSize = zip.Length };
             using (var archive = new ZipArchive(zip, ZipArchiveMode.Read))
             {
                 foreach (var entry in archive.Entries.Where(e => e.Name.Length > 0))

@@ -27,7 +27,7 @@ namespace Renraro.SupplierItemCommand
         public static SupplierItemCommand GetAutoAcceptItemSupplierItemCommandFromSupplierPTable(ICache cache, IPTable supplierItems)
         {
             var exposedBaseFeature = cache.SupplierPortalExposedBaseFeatures.GetByBaseFeatureId(supplierItems.BaseFeature.ID);
-            var rows = OrganizationHelper.GetRowsToMatch(supplierItems, SupplierRowsToMatch.Story);
+            var rows = OrganizationHelper.GetStoryRows(supplierItems);
             return exposedBaseFeature?.AutoAcceptItems == true && rows.Any()
                 ? new SupplierItemCommand(exposedBaseFeature, supplierItems, rows.ToDictionary(r => r.ItemID, r => (List<FeatureNameLanguageExt>)null))
                 : null;
@@ -54,12 +54,13 @@ namespace Renraro.SupplierItemCommand
         {
             var organizations = organizationsDb.GetOrganizations();
             var container = new OrganizationsKeysContainer();
-            container.AddRange(GetRowsToMatch(supplierItems, rowsToMatch).Select(r => (r, (IOrganization)organizations.Single(o => o.Id == r.SupplierId),
+            container.AddRange(GetStoryRows(supplierItems).Select(r => (r, (IOrganization)organizations.Single(o => o.Id == r.SupplierId),
                 MatchItemsHelper.GetSupplierCompoundKey(r, supplierItems.SesInfo.Cache.SupplierPortal.Get(), exposedBaseFeature))));
             return container;
         }
 
-        internal static List<PRow> GetRowsToMatch(IPTable supplierItems, SupplierRowsToMatch rowsToMatch)
+        // The rows of SupplierRowsToMatch.Story.
+        internal static List<PRow> GetStoryRows(IPTable supplierItems)
         {
             return supplierItems.Rows.Where(r => r.ItemID < 0 && r.Status == SupplierItemStatus.Submitted).ToList();
         }
