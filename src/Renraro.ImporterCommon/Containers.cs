@@ -130,9 +130,11 @@ namespace Renraro.ImporterCommon
         public bool IsModifiedBinaryValueSingle(ValueSingle valueSingle, Stream newContent)
         {
             var stored = valueSingle.BinaryID == null ? null : _binaries.Get(valueSingle.BinaryID.Value, BinaryVariantState.Main);
+            if (stored == null)
+                return true;
             var content = new MemoryStream();
             newContent.CopyTo(content);
-            return stored == null || !content.ToArray().AsSpan().SequenceEqual(stored);
+            return !content.ToArray().AsSpan().SequenceEqual(stored);
         }
     }
 
