@@ -144,9 +144,7 @@ namespace Renraro.ImporterCommon
 
     public record BinaryOperation(string FileName, OperationKind OperationKind);
 
-    public class BinaryOperationContainer : List<BinaryOperation>
-    {
-    }
+    public class BinaryOperationContainer : List<BinaryOperation>;
 
     public static class ImageUpdateResolver
     {

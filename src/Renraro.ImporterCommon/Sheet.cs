@@ -18,9 +18,7 @@ namespace Renraro.ImporterCommon
     public enum ZipFileKind { BinaryAndOrStructure }
 
     // The sheet row number of each DataTable row.
-    public class ExcelRowLookup : List<int>
-    {
-    }
+    public class ExcelRowLookup : List<int>;
 
     public static class ExcelToDataTable
     {

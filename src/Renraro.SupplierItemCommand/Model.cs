@@ -40,19 +40,13 @@ namespace Renraro.SupplierItemCommand
 
     public record ChangeIdPair(ItemIdPairKind ItemIdPairKind, int SupplierItemId, int? StandardItemId);
 
-    public class ChangeIdPairContainer : List<ChangeIdPair>
-    {
-    }
+    public class ChangeIdPairContainer : List<ChangeIdPair>;
 
     // The supplier items that matched a standard item.
-    public class ItemsMatchedContainer : HashSet<int>
-    {
-    }
+    public class ItemsMatchedContainer : HashSet<int>;
 
     // The temporary id of the standard item created for each supplier item.
-    public class SupplierToStandardItemIdMap : Dictionary<int, int>
-    {
-    }
+    public class SupplierToStandardItemIdMap : Dictionary<int, int>;
 
     public class AcceptItemsCounters
     {
@@ -124,7 +118,5 @@ namespace Renraro.Api.PTableCopy
     public record BinaryIdPair(Guid SourceBinaryID, Guid DestinationBinaryID);
 
     // Binaries to copy: each copied value single got a new binary id.
-    public class BinaryIdPairContainer : List<BinaryIdPair>
-    {
-    }
+    public class BinaryIdPairContainer : List<BinaryIdPair>;
 }
