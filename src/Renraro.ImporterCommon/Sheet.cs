@@ -31,13 +31,13 @@ namespace Renraro.ImporterCommon
             {
                 var sheet = workbook.Worksheets.First();
                 var dataTable = new DataTable(sheet.Name);
-                int lastColumn = sheet.LastColumnUsed()?.ColumnNumber() ?? 0;
+                int lastColumn = sheet.LastColumnUsed()?.ColumnNumber() ?? 0, lastRow = sheet.LastRowUsed()?.RowNumber() ?? 0;
                 for (int column = 1; column <= lastColumn; column++)
                 {
                     string name = sheet.Cell(1, column).GetString().Trim();
                     dataTable.Columns.Add(name.Length > 0 ? name : $"{CommonImportExportUtil.NotAFeaturePrefix}Column {column}", typeof(object));
                 }
-                for (int row = 2; row <= (sheet.LastRowUsed()?.RowNumber() ?? 0); row++)
+                for (int row = 2; row <= lastRow; row++)
                 {
                     dataTable.Rows.Add(Enumerable.Range(1, lastColumn).Select(column => sheet.Cell(row, column).Value).Select(v =>
                         v.IsBlank ? DBNull.Value : v.IsNumber ? v.GetNumber() : v.IsBoolean ? v.GetBoolean() : v.IsDateTime ? v.GetDateTime()
