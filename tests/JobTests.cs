@@ -151,6 +151,12 @@ namespace Tests
             await Import(db, new[] { Headers, Row("ACME", "K-1", "Saw", "Säge") });
             await Assert.ThrowsAsync<PImportNumberOfSupplierItemsInLicenseExceeded>(() => Import(db, new[] { Headers, Row("ACME", "K-1", "#DELETE", "Säge 2") }));
             Assert.Equal(new[] { "de|Säge", "en|Saw" }, db.Query("SELECT Language, Text FROM ItemValue WHERE ItemId > 6 AND FeatureId = 4 ORDER BY Language"));
+
+            using var empty = new Db();
+            var session = empty.Session();
+            session.ConnectionStringSettings.ConnectionString = db.Settings.ConnectionString;
+            await Assert.ThrowsAsync<PImportNumberOfSupplierItemsInLicenseExceeded>(() =>
+                ImporterSupplierItems.ImportFromExcelFileWithBinaries(session, Xlsx(new[] { Headers, Row("ACME", "K-2", "Nail", "Nagel") }), null, Settings(), Invoker.Api));
         }
 
         [Fact]

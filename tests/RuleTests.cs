@@ -131,10 +131,11 @@ namespace Tests
                 new[] { read("1.234,5", DataType.Number), read("maybe", DataType.Boolean), read(TimeSpan.Zero, DataType.Text) }.Select(v => v.Error));
             Assert.Equal(("b", "a; b", "Tools|Hammers", 5), (read(" a ; ; b", DataType.Text, MultiValueHierarchyKind.Multi).String, read("a; b", DataType.Text).String,
                 string.Join("|", read("Tools \\ Hammers", DataType.Item, MultiValueHierarchyKind.Hierarchical).Hierarchy), read(5.0, DataType.Item, header: "Category#id").Item));
-            Assert.Equal(new[] { true, true, false, true, false, true, false },
+            Assert.Equal(new[] { true, true, false, true, false, true, false, true },
                 new[] { TypeConversionUtil.IsCurrentValueToBeDeleted(" #delete ", EmptyCellHandling.KeepValues), TypeConversionUtil.IsCurrentValueToBeDeleted(DBNull.Value, EmptyCellHandling.DeleteValues),
                     TypeConversionUtil.IsCurrentValueToBeDeleted(" ", EmptyCellHandling.KeepValues), TypeConversionUtil.IsImportValueIsEmptyAndEmptyCellHandlingIsKeepValues(" ", EmptyCellHandling.KeepValues),
-                    TypeConversionUtil.IsImportValueIsEmptyAndEmptyCellHandlingIsKeepValues(null, EmptyCellHandling.DeleteValues), TypeConversionUtil.IsFalse("0", null), TypeConversionUtil.IsFalse(true, null) });
+                    TypeConversionUtil.IsImportValueIsEmptyAndEmptyCellHandlingIsKeepValues(null, EmptyCellHandling.DeleteValues), TypeConversionUtil.IsFalse("0", null), TypeConversionUtil.IsFalse(true, null),
+                    TypeConversionUtil.IsFalse(0.0, null) });
         }
 
         [Fact]

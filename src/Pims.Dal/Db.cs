@@ -49,10 +49,12 @@ namespace Pims.Dal
             }).ToList());
         }
 
-        public SqliteCommand CreateCommand(IDbConnection connection, IDbTransaction trans, int commandTimeout = 30)
+        // Without a timeout the command takes its connection's default (DbUtils sets it to its own).
+        public SqliteCommand CreateCommand(IDbConnection connection, IDbTransaction trans, int? commandTimeout = null)
         {
             var command = ((SqliteConnection)connection).CreateCommand();
-            (command.CommandText, command.Transaction, command.CommandTimeout) = (_sql.ToString(), (SqliteTransaction)trans, commandTimeout);
+            (command.CommandText, command.Transaction) = (_sql.ToString(), (SqliteTransaction)trans);
+            command.CommandTimeout = commandTimeout ?? command.CommandTimeout;
             foreach (var parameter in _parameters)
                 command.Parameters.AddWithValue(parameter.Key, parameter.Value);
             return command;
@@ -82,16 +84,17 @@ namespace Pims.Dal
         object ExecuteScalar(SqlBuilder sql);
     }
 
-    // A connection to the database of the connection string settings, and its transaction.
+    // A connection to the database the connection string settings name when it opens, and its transaction.
     public class DbUtils : IDbUtils, IDisposable
     {
-        private readonly SqliteConnection _connection;
+        private readonly ConnectionStringSettings _connectionStringSettings;
         private readonly int _commandTimeout;
+        private SqliteConnection _connection;
         private SqliteTransaction _transaction;
 
         public DbUtils(ConnectionStringSettings connectionStringSettings, int commandTimeout)
         {
-            _connection = new SqliteConnection(connectionStringSettings.ConnectionString);
+            _connectionStringSettings = connectionStringSettings;
             _commandTimeout = commandTimeout;
         }
 
@@ -108,31 +111,38 @@ namespace Pims.Dal
         public IDbTransaction OpenConnection(IsolationLevel level, int userId)
         {
             UserId = userId;
-            _connection.Open();
+            _connection?.Dispose();
+            _connection = connect();
             return _transaction = _connection.BeginTransaction(level);
         }
 
         // On the open connection and its transaction, or else on a connection opened for the command alone.
         public object ExecuteScalar(SqlBuilder sql)
         {
-            bool wasOpen = _connection.State == ConnectionState.Open;
-            if (!wasOpen)
-                _connection.Open();
+            bool wasOpen = _connection?.State == ConnectionState.Open;
+            var connection = wasOpen ? _connection : connect();
             try
             {
-                using (var command = sql.CreateCommand(_connection, _transaction?.Connection != null ? _transaction : null, _commandTimeout))
+                using (var command = sql.CreateCommand(connection, _transaction?.Connection != null ? _transaction : null))
                     return command.ExecuteScalar();
             }
             finally
             {
                 if (!wasOpen)
-                    _connection.Close();
+                    connection.Dispose();
             }
         }
 
-        public void CloseConnection() => _connection.Close();
+        public void CloseConnection() => _connection?.Close();
 
-        public void Dispose() => _connection.Dispose();
+        public void Dispose() => _connection?.Dispose();
+
+        private SqliteConnection connect()
+        {
+            var connection = Connect(_connectionStringSettings);
+            connection.DefaultTimeout = _commandTimeout;
+            return connection;
+        }
     }
 
     public interface IBinaries

@@ -71,7 +71,8 @@ namespace Renraro.CommonImportExport
                 || isEmpty(cellValue) && emptyCellHandling == EmptyCellHandling.DeleteValues;
         }
 
-        public static bool IsFalse(object cellValue, Cell cell) => cellValue is bool b ? !b : cellValue is string s && parseBoolean(s) == false;
+        // As the cell is read as a boolean: a bool, a text, or a number in DoubleToString's format ("0" is false).
+        public static bool IsFalse(object cellValue, Cell cell) => parseBoolean(string.Format(CultureInfo.InvariantCulture, "{0:0.###############}", cellValue)) == false;
 
         // The values of a cell for a feature of the data type; a text that is no value of the type gives a value with an Error.
         public static List<ImportValue> GetCellValueAsImportValues(object cellValue, FeatureNameLanguageExt featureNameLanguage, DataType dataType,

@@ -43,7 +43,7 @@ namespace Renraro.ImporterSupplierItems
             validateHeaders(exposedBaseFeature, cache, importDataTable,
                 cache.Features.GetByID(supplierPortal.SupplierIdentifierFeatureId.Value), cache.Features.GetByID(exposedBaseFeature.KeyFeatureId.Value));
             var keys = validateKeys(importDataTable, converter);
-            validateLanguages(commonUserInfo, importDataTable, keys);
+            validateLanguages(commonUserInfo, importDataTable, keys, settings.EmptyCellHandling);
 
             organizationContainer = getOrganizationContainer(keys.Select(k => k.Identifier).Distinct(StringComparer.OrdinalIgnoreCase).ToList());
             string ownIdentifier = commonUserInfo.IsOrganizationUser
@@ -106,14 +106,15 @@ namespace Renraro.ImporterSupplierItems
             return rows.Keys.ToList();
         }
 
-        private static void validateLanguages(ICommonUserInfo commonUserInfo, DataTable importDataTable, List<SupplierCompoundKey> keys)
+        private static void validateLanguages(ICommonUserInfo commonUserInfo, DataTable importDataTable, List<SupplierCompoundKey> keys,
+            EmptyCellHandling emptyCellHandling)
         {
             for (int column = 1; column <= importDataTable.Columns.Count; column++)
             {
                 string columnName = importDataTable.Columns[column - 1].ColumnName;
                 string language = CommonImportExportUtil.IsColumnNameReferringAFeature(columnName) ? new FeatureNameLanguageExt(columnName).Language : null;
                 int row = language == null || commonUserInfo.Languages.Contains(language) ? 0 : 1 + Enumerable.Range(0, keys.Count).FirstOrDefault(r =>
-                    !TypeConversionUtil.IsImportValueIsEmptyAndEmptyCellHandlingIsKeepValues(importDataTable.Rows[r][column - 1], EmptyCellHandling.KeepValues), -1);
+                    !TypeConversionUtil.IsImportValueIsEmptyAndEmptyCellHandlingIsKeepValues(importDataTable.Rows[r][column - 1], emptyCellHandling), -1);
                 if (row > 0)
                     throw new PImportUserCantImportToLanguageUserHasNoAccessTo($"You have no access to language '{language}'.", new Cell(column, row), keys[row - 1]);
             }
