@@ -145,7 +145,7 @@ namespace Renraro.ImporterSupplierItems
           // Runs after all rows are applied, so a mandatory value may be supplied by any column of
           // the row; only new (negative id) rows are checked.
           validateDataInSupplierPTable(supplierItemsPTable, _settings.MandatoryValuesHandling,
-            negativeItemIdsToKeyContainer);
+            negativeItemIdsToKeyContainer, supplierIdentifierKeysContainer);
 
           // New rows are recognised by a negative ItemID, so this must run before the write step,
           // which replaces the negative ids with database ids.
@@ -866,7 +866,8 @@ namespace Renraro.ImporterSupplierItems
     }
 
     private void validateDataInSupplierPTable(IPTable pTable,
-      MandatoryValuesHandling mandatoryValuesHandling, NegativeItemIdsToKeyContainer<SupplierCompoundKey> negativeItemIdsToKeyContainer)
+      MandatoryValuesHandling mandatoryValuesHandling, NegativeItemIdsToKeyContainer<SupplierCompoundKey> negativeItemIdsToKeyContainer,
+      SupplierIdentifierKeysContainer supplierIdentifierKeysContainer)
     {
       if (mandatoryValuesHandling == MandatoryValuesHandling.FailInStory)
       {
@@ -876,9 +877,6 @@ namespace Renraro.ImporterSupplierItems
         if (newRows.Any())
         {
           var organizationLanguagesDictionary = getOrganizationLanguages(_organizationLanguagesDb, newRows, _commonUserInfo);
-          // rowIndex counts table rows, not sheet rows, so it matches the sheet row only when
-          // table rows follow sheet order.
-          int rowIndex = 1;
           foreach (var pRow in pTable.Rows.Cast<PRow>())
           {
             if (pRow.ItemID < 0)
@@ -891,6 +889,7 @@ namespace Renraro.ImporterSupplierItems
               catch (SupplierPortalMandatoryFeatureNotFilledOut e)
               {
                 var compoundKey = negativeItemIdsToKeyContainer.GetSupplierCompoundKey(pRow.ItemID);
+                var rowIndex = supplierIdentifierKeysContainer.GetRowIndexForSupplierCompoundKey(compoundKey);
                 throw new PImportMandatoryValueIsMissing($"The feature '{e.FeatureName}' is mandatory for item in row {rowIndex}. " +
                                                          (e.Languages != null ? 
                                                            $"It does, however, not hold a value for language(s) '{string.Join(", ", e.Languages)}'." : 
@@ -898,7 +897,6 @@ namespace Renraro.ImporterSupplierItems
                   e.FeatureName, e.Languages, rowIndex, compoundKey);
               }
             }
-            rowIndex++;
           }
         }
 
@@ -916,7 +914,7 @@ namespace Renraro.ImporterSupplierItems
           newRow.Status = SupplierItemStatus.Submitted;
           newRow.SetModified();
         }
-        _statistics.CheckPoint_SetItemStatusOnNewItemsInSupplierPTable(supplierItemsPTable.Rows.Count);
+        _statistics.CheckPoint_SetItemStatusOnNewItemsInSupplierPTable(newItemRows.Count());
       }
     }
 
@@ -1148,9 +1146,9 @@ namespace Renraro.ImporterSupplierItems
         bool differentBinaryStreams = valueModifiedChecker.IsModifiedBinaryValueSingle(valueSingle, 
           _zipBinaryContainer.GetStream(fileName));
         
-        // Content that differs gets a new binary id; the same file name with identical content
-        // keeps the existing BinaryID, which is then expected to be non-null.
-        if (sameFileNames || differentBinaryStreams)
+        // Content that differs gets a new binary id; another file name with identical content
+        // keeps the existing BinaryID, which then is non-null.
+        if (!sameFileNames || differentBinaryStreams)
         {
           var binaryId = differentBinaryStreams ? _zipBinaryContainer.GetNewGuid(fileName, binaryDataType) : 
             valueSingle.BinaryID.Value;

@@ -23,7 +23,7 @@ namespace Renraro.ImporterSupplierItems
 
         public override string DateToToString(DateTime d)
         {
-            return d.ToString(this._settings.DataCulture.DateTimeFormat.ShortDatePattern);
+            return d.ToString(this._settings.DataCulture.DateTimeFormat.ShortDatePattern, this._settings.DataCulture.DateTimeFormat);
         }
 
         public override double StringToDouble(string s)

@@ -177,6 +177,17 @@ namespace Tests
         {
             Assert.Equal((2.5, "2,5", new DateTime(2026, 4, 15), "15.04.2026"), (German.StringToDouble(" 2,5 "), German.DoubleToString(2.50),
                 German.StringToDate("15.04.2026 13:30"), German.DateToToString(new DateTime(2026, 4, 15, 9, 0, 0))));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("4/15/2026", new SupplierItemsTypesConverter(new ImportSupplierItemsSettings { DataCulture = new CultureInfo("en-US") })
+                    .DateToToString(new DateTime(2026, 4, 15)));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             var key = new SupplierCompoundKey("BOLT", "1");
             var keys = new SupplierIdentifierKeysContainer(new[] { new SupplierCompoundKey("ACME", "1"), new SupplierCompoundKey("acme", "2"), key });
