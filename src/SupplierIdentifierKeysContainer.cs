@@ -27,12 +27,12 @@ namespace Renraro.ImporterSupplierItems
             foreach (SupplierCompoundKey supplierCompoundKey in supplierCompoundKeys)
             {
                 string identifier = supplierCompoundKey.Identifier;
-                string supplerKey = supplierCompoundKey.Key;
+                string supplierKey = supplierCompoundKey.Key;
                 if (!dictionary.ContainsKey(identifier))
                 {
                     dictionary[identifier] = new List<string>();
                 }
-                dictionary[identifier].Add(supplerKey);
+                dictionary[identifier].Add(supplierKey);
                 // Dictionary.Add throws on a compound key that is equal under
                 // SupplierCompoundKeyEqualityComparer, so the input must already be free of
                 // duplicates.

@@ -301,7 +301,7 @@ namespace Renraro.ImporterSupplierItems
       out SupplierToStandardItemIdMap supplierIdToStandardItemIdMap,
       out ChangeIdPairContainer changeIdPairContainer)
     {
-      PTable standardNotMatchedItemsPTablePTable = null;
+      PTable standardNotMatchedItemsPTable = null;
       autoAcceptedItemsBinaryIdPairs = null;
       supplierIdToStandardItemIdMap = null;
       changeIdPairContainer = null;
@@ -332,7 +332,7 @@ namespace Renraro.ImporterSupplierItems
             .Where(c => c.ID != _supplierPortal.SupplierIdentifierFeatureId)
             .ToList();
 
-          standardNotMatchedItemsPTablePTable = AcceptItemsHelper.CreatePTableWithStandardItemsNotMatched(_sesInfo,
+          standardNotMatchedItemsPTable = AcceptItemsHelper.CreatePTableWithStandardItemsNotMatched(_sesInfo,
             supplierItemsPTable, commonOrganizationsKeys, organizationsKeysContainer,
             itemsMatchedContainer, out autoAcceptedItemsBinaryIdPairs,
             out supplierIdToStandardItemIdMap,
@@ -363,7 +363,7 @@ namespace Renraro.ImporterSupplierItems
             e.SupplierCompoundKeyOnLinkedSupplierItem);
         }
       }
-      return standardNotMatchedItemsPTablePTable;
+      return standardNotMatchedItemsPTable;
     }
 
     private bool shouldAutoAcceptItems(SupplierItemStatus wantedNewItemStatus, IPTable supplierItemsPTable, out SupplierItemCommand.SupplierItemCommand supplierItemCommand)
@@ -616,8 +616,7 @@ namespace Renraro.ImporterSupplierItems
             {
               modified = deleteValue(valueToAssignTo, pRow, feature, language,
                 out modifiedValueSingles);
-              var _valueSinglesDeleted = currentValueSingleCount;
-              updateSpecDeleteCounters(itemAndSpecsCounters, _valueSinglesDeleted, modified);
+              updateSpecDeleteCounters(itemAndSpecsCounters, currentValueSingleCount, modified);
             }
             else
             {
@@ -845,11 +844,11 @@ namespace Renraro.ImporterSupplierItems
     private void throwIfOrganizationDoesNotHaveAccessToCategoryItemId(ValueSingle valueSingle,
       List<ImportValue> importValues, IOrganization rowOrganization, Cell cell)
     {
-      // The row's organization is expected to expose this base feature; orgExpattr is dereferenced
+      // The row's organization is expected to expose this base feature; its exposure is dereferenced
       // without a null check.
-      var orgExpattr = rowOrganization.ExposedBaseFeatures.FirstOrDefault(e => e.ExposedBaseFeatureId == _exposedBaseFeature.Id);
+      var organizationExposedBaseFeature = rowOrganization.ExposedBaseFeatures.FirstOrDefault(e => e.ExposedBaseFeatureId == _exposedBaseFeature.Id);
 
-      if (!orgExpattr.OrganizationCategories.Any(c => c.CategoryId == valueSingle.Item.Value))
+      if (!organizationExposedBaseFeature.OrganizationCategories.Any(c => c.CategoryId == valueSingle.Item.Value))
       {
         if (importValues.Count == 1)
           throw new PImportCantImportToCategoryUserHasNoAccessTo(
@@ -873,11 +872,11 @@ namespace Renraro.ImporterSupplierItems
       {
         // ItemID < 0 marks rows created by this import; existing items are not validated for
         // mandatory values.
-        var newRows = pTable.Rows.Cast<PRow>().Where(r => r.ItemID < 0);
+        var newRows = pTable.Rows.Where(r => r.ItemID < 0);
         if (newRows.Any())
         {
           var organizationLanguagesDictionary = getOrganizationLanguages(_organizationLanguagesDb, newRows, _commonUserInfo);
-          foreach (var pRow in pTable.Rows.Cast<PRow>())
+          foreach (var pRow in pTable.Rows)
           {
             if (pRow.ItemID < 0)
             {
@@ -998,14 +997,14 @@ namespace Renraro.ImporterSupplierItems
       var autoAcceptedItemStats = new TableQueryStatsSummary(stats);
       _statistics.CheckPoint_WriteAutoAcceptedItems(autoAcceptedItemStats);
 
-      tableDal.Update(autoAcceptedValuesOnAlreadyLinked, out List<int> standardItemIds, out TableQueryStats aavaStats, trans);
+      tableDal.Update(autoAcceptedValuesOnAlreadyLinked, out List<int> standardItemIds, out TableQueryStats alreadyLinkedStats, trans);
       // Both calls write into the same standardItemIds variable; only the stats of the two updates
       // are used.
-      tableDal.Update(autoAcceptedValuesOnAutoAcceptedItems, out standardItemIds, out TableQueryStats aavastats, trans);
+      tableDal.Update(autoAcceptedValuesOnAutoAcceptedItems, out standardItemIds, out TableQueryStats autoAcceptedItemsStats, trans);
 
-      TableQueryStatsSummary avLinkedStats = new TableQueryStatsSummary(aavaStats).Add(new TableQueryStatsSummary(aavastats));
-      if (avLinkedStats.IsAnythingChanged())
-        _statistics.CheckPoint_WriteAutoAcceptedValues(avLinkedStats);
+      TableQueryStatsSummary autoAcceptedValuesStats = new TableQueryStatsSummary(alreadyLinkedStats).Add(new TableQueryStatsSummary(autoAcceptedItemsStats));
+      if (autoAcceptedValuesStats.IsAnythingChanged())
+        _statistics.CheckPoint_WriteAutoAcceptedValues(autoAcceptedValuesStats);
 
       if (autoAcceptedItems != null)
       {
@@ -1089,8 +1088,8 @@ namespace Renraro.ImporterSupplierItems
             case OperationKind.Assign:
               break;
             case OperationKind.AppendNew:
-              var valueSingle1 = valueMultiple.AddNew();
-              assignBinaryIdAndFileNameToValueSingle(valueSingle1, fileName, _zipBinaryContainer.GetNewGuid(fileName, binaryType));
+              var appendedValueSingle = valueMultiple.AddNew();
+              assignBinaryIdAndFileNameToValueSingle(appendedValueSingle, fileName, _zipBinaryContainer.GetNewGuid(fileName, binaryType));
               modified = Updated.Yes;
               break;
             case OperationKind.AssignNew:
@@ -1098,8 +1097,8 @@ namespace Renraro.ImporterSupplierItems
               // single with a new binary id for that file.
               valueMultiple.RemoveAll(vs =>
                 string.Equals(vs.FileName, binaryOperation.FileName, StringComparison.OrdinalIgnoreCase));
-              var valueSingle2 = valueMultiple.AddNew();
-              assignBinaryIdAndFileNameToValueSingle(valueSingle2, fileName, _zipBinaryContainer.GetNewGuid(fileName, binaryType));
+              var reassignedValueSingle = valueMultiple.AddNew();
+              assignBinaryIdAndFileNameToValueSingle(reassignedValueSingle, fileName, _zipBinaryContainer.GetNewGuid(fileName, binaryType));
               modified = Updated.Yes;
               break;
             case OperationKind.Remove:
