@@ -25,7 +25,7 @@ namespace Tests
         private static readonly object[][] Sheet = { Headers, Row("ACME", "K-1", "a", "a") };
 
         [Fact]
-        public async Task Job1_ImportsNewItemsWithTheirValues()
+        public async Task ImportsNewItemsWithTheirValues()
         {
             using var db = new Db();
             var result = await Import(db, new[] {
@@ -43,7 +43,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task Job2_ImportsACallersDataTable()
+        public async Task ImportsACallersDataTable()
         {
             using var db = new Db();
             var table = new DataTable();
@@ -60,7 +60,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task Job3_StoresTheZippedFilesTheCellsName()
+        public async Task StoresTheZippedFilesTheCellsName()
         {
             var rows = new[] { Header("Picture", "Docs"), Row("ACME", "K-1", "Saw", "Säge", "Pics/Saw.PNG", "a.pdf; b.pdf; missing.pdf") };
             using var db = new Db();
@@ -74,7 +74,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task Job4_ResolvesCategoriesByNameOrId()
+        public async Task ResolvesCategoriesByNameOrId()
         {
             using var db = new Db();
             await Import(db, new[] { Header("Category"), Row("ACME", "K-1", "Saw", "Säge", "hammers") });
@@ -116,7 +116,7 @@ namespace Tests
 
         [Theory]
         [MemberData(nameof(RefusedSheets))]
-        public async Task Job5_PreValidationRefusesABadSheetBeforeWriting(object[][] rows, string sql, Action<ImportSupplierItemsSettings> settings, int user, Type error)
+        public async Task PreValidationRefusesABadSheetBeforeWriting(object[][] rows, string sql, Action<ImportSupplierItemsSettings> settings, int user, Type error)
         {
             using var db = new Db(sql);
             var e = await Assert.ThrowsAnyAsync<PCommonBaseException>(() => Import(db, rows, user, settings: settings));
@@ -125,7 +125,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task Job6_NewItemsNeedTheirMandatoryValuesInTheOrganizationsLanguages()
+        public async Task NewItemsNeedTheirMandatoryValuesInTheOrganizationsLanguages()
         {
             using var db = new Db();
             var rows = new[] { Headers, Row("BOLT", "K-1", "Bolt", null), Row("ACME", "K-2", "Nut", null) };
@@ -137,7 +137,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task Job7_NewItemsWantedAsSubmittedAreSubmitted()
+        public async Task NewItemsWantedAsSubmittedAreSubmitted()
         {
             using var db = new Db("UPDATE ExposedBaseFeature SET AutoAcceptItems = 0");
             var result = await Import(db, new[] { Headers, Row("ACME", "K-1", "Saw", "Säge") }, settings: Submitted);
@@ -145,7 +145,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task Job8_UpdatingItemsStopsAtTheStandInLicence()
+        public async Task UpdatingItemsStopsAtTheStandInLicence()
         {
             using var db = new Db();
             await Import(db, new[] { Headers, Row("ACME", "K-1", "Saw", "Säge") });
@@ -160,7 +160,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task Job9_NewSubmittedItemsAreAcceptedOntoStandardItems()
+        public async Task NewSubmittedItemsAreAcceptedOntoStandardItems()
         {
             using var db = new Db();
             var result = await Import(db, new[] { Header("Picture"), Row("acme", "K-1", "Saw", "Säge", "saw.png"), Row("acme", "K-2", "Claw hammer", "Klauenhammer", null) },
@@ -182,7 +182,7 @@ namespace Tests
         [Theory]
         [InlineData(1, "The maximum number of items allowed which is 0.")]
         [InlineData(2, "Please contact Renraro Demo.")]
-        public async Task Job10_TheLicenceLimitNamesTheCompanyToOrganizationUsers(int user, string end)
+        public async Task TheLicenceLimitNamesTheCompanyToOrganizationUsers(int user, string end)
         {
             using var db = new Db("INSERT INTO Item (BaseFeatureId, SupplierId) VALUES (1, 1);");
             var e = await Assert.ThrowsAsync<PImportNumberOfSupplierItemsInLicenseExceeded>(() => Import(db, Sheet, user));
@@ -190,7 +190,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task Job11_OrganizationUsersCreateItemsOnlyForTheirOrganizationWhereAllowed()
+        public async Task OrganizationUsersCreateItemsOnlyForTheirOrganizationWhereAllowed()
         {
             using var db = new Db();
             await Assert.ThrowsAsync<PImportCantImportToOtherOrganizationThanUsersOwn>(() => Import(db, new[] { Headers, Row("BOLT", "K-1", "a", "a") }, 2));
@@ -201,7 +201,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task Job12_AFailureRollsBackEverythingWrittenAndIsRecorded()
+        public async Task AFailureRollsBackEverythingWrittenAndIsRecorded()
         {
             using var db = new Db("CREATE TRIGGER Fail BEFORE INSERT ON ItemValue WHEN NEW.Text = 'fail' BEGIN SELECT RAISE(ABORT, 'fail'); END;");
             var statistics = new SupplierItemsStatistics();
@@ -212,7 +212,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task Job13_StatisticsRecordEachCheckpointAndTheSkippedCells()
+        public async Task StatisticsRecordEachCheckpointAndTheSkippedCells()
         {
             using var db = new Db();
             var statistics = new SupplierItemsStatistics();

@@ -173,7 +173,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job14_PublicHelpers()
+        public void PublicHelpers()
         {
             Assert.Equal((2.5, "2,5", new DateTime(2026, 4, 15), "15.04.2026"), (German.StringToDouble(" 2,5 "), German.DoubleToString(2.50),
                 German.StringToDate("15.04.2026 13:30"), German.DateToToString(new DateTime(2026, 4, 15, 9, 0, 0))));
